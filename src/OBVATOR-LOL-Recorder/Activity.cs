@@ -1,0 +1,6 @@
+namespace NorvoLia {
+    internal sealed class ActivityEntry {
+        public string Time { get; set; }
+        public string Text { get; set; }
+    }
+}
