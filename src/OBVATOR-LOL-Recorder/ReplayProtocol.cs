@@ -17,7 +17,7 @@ namespace NorvoLia {
             if (uri == null || uri.Length > 1024) {
                 throw new ArgumentException("다시보기 연결이 올바르지 않습니다.");
             }
-            Match match = Regex.Match(uri, @"\Awclol-recorder://replay/?\?ticket=([A-Za-z0-9_-]{40,600}\.[A-Za-z0-9_-]{43})\z");
+            Match match = Regex.Match(uri, @"\Adrarorix-recorder://replay/?\?ticket=([A-Za-z0-9_-]{40,600}\.[A-Za-z0-9_-]{43})\z");
             if (!match.Success) {
                 throw new ArgumentException("다시보기 연결이 올바르지 않습니다. 웹에서 다시 눌러주세요.");
             }

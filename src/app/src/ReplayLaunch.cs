@@ -25,7 +25,7 @@ namespace NorvoLia {
         internal const long MaxBytes = 50 * 1024 * 1024;
         internal static Uri StorageUri(string value) {
             Uri uri;
-            if (!Uri.TryCreate(value, UriKind.Absolute, out uri) || uri.Scheme != "https" || !uri.IsDefaultPort || uri.UserInfo.Length > 0 || uri.Fragment.Length > 0 || uri.Host != "your-project-ref.supabase.co" || !uri.AbsolutePath.StartsWith("/storage/v1/object/sign/match-replays/", StringComparison.Ordinal)) throw new InvalidDataException("리플레이 다운로드 주소를 확인하지 못했습니다.");
+            if (!Uri.TryCreate(value, UriKind.Absolute, out uri) || uri.Scheme != "https" || !uri.IsDefaultPort || uri.UserInfo.Length > 0 || uri.Fragment.Length > 0 || uri.Host != "replay-storage.example" || !uri.AbsolutePath.StartsWith("/storage/v1/object/sign/match-replays/", StringComparison.Ordinal)) throw new InvalidDataException("리플레이 다운로드 주소를 확인하지 못했습니다.");
             return uri;
         }
         private static HttpWebRequest Request(Uri uri) { var request = (HttpWebRequest)WebRequest.Create(uri); request.AllowAutoRedirect = false; request.Timeout = 15000; request.ReadWriteTimeout = 15000; return request; }
