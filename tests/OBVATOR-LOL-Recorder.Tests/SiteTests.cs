@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace NorvoLia {
@@ -14,10 +15,6 @@ namespace NorvoLia {
     }
 
     public class SiteTests : IClassFixture<SiteFixture> {
-        private static AccountConnection SignIn() {
-            var login = BrowserLogin.Start(CancellationToken.None, SiteFixture.Api).GetAwaiter().GetResult();
-            return login.Complete(CancellationToken.None).GetAwaiter().GetResult();
-        }
 
         [Fact]
         public void SignInIsKeptCheckedAndRevokedAsVerifyLoginRunsIt() {
@@ -29,16 +26,16 @@ namespace NorvoLia {
         }
 
         [Fact]
-        public void CancelledLoginEndsWaitingWithALoginError() {
-            var login = BrowserLogin.Start(CancellationToken.None, SiteFixture.Api).GetAwaiter().GetResult();
-            login.Cancel().GetAwaiter().GetResult();
-            var error = Assert.Throws<RecorderLoginException>(() => login.Complete(CancellationToken.None).GetAwaiter().GetResult());
+        public async Task CancelledLoginEndsWaitingWithALoginError() {
+            var login = await BrowserLogin.Start(CancellationToken.None, SiteFixture.Api);
+            await login.Cancel();
+            var error = await Assert.ThrowsAsync<RecorderLoginException>(() => login.Complete(CancellationToken.None));
             Assert.Equal(410, error.Status);
         }
 
         [Fact]
-        public void FinishedRecordingIsUploadedUntilLogout() {
-            var connection = SignIn();
+        public async Task FinishedRecordingIsUploadedUntilLogout() {
+            var connection = await (await BrowserLogin.Start(CancellationToken.None, SiteFixture.Api)).Complete(CancellationToken.None);
             var packets = TestFiles.Packets();
             string directory = TestFiles.Folder();
             var session = RecordingSession.Create(packets[0], Path.Combine(directory, "active.jsonl"), DateTime.UtcNow);
@@ -48,7 +45,7 @@ namespace NorvoLia {
             Assert.Equal(Json.Text(session.Header, "id"), Json.Text(answer, "id"));
             Assert.Equal(connection.OwnerId, Json.Text(answer, "ownerId"));
             Assert.Equal(packets.Count, (int)Json.Number(answer, "frames", 0));
-            BrowserLogin.Logout(connection.Code, SiteFixture.Api).GetAwaiter().GetResult();
+            await BrowserLogin.Logout(connection.Code, SiteFixture.Api);
             Assert.Throws<IOException>(() => Upload.Send(file, connection.Code, SiteFixture.Api));
         }
     }
@@ -65,7 +62,7 @@ namespace NorvoLia {
             var legacy = AccountConnection.Load(path);
             Assert.True(legacy.IsLegacy && legacy.Code == code && legacy.OwnerId == "");
             new AccountConnection { Code = code, OwnerId = Guid.NewGuid().ToString(), Name = "검증 계정" }.Save(path);
-            Assert.False(File.ReadAllText(path).Contains(code));
+            Assert.DoesNotContain(code, File.ReadAllText(path));
             Assert.False(AccountConnection.Load(path).IsLegacy);
             Assert.False(Upload.ValidCode("wcr1.not-a-guid." + new string('a', 43)));
             Assert.Throws<IOException>(() => AccountConnection.From(Json.Map("name", "이름만")));
