@@ -34,9 +34,9 @@ namespace NorvoLia {
             var capture = context != null ? context.Metadata() : Json.Map();
             capture["mode"] = context != null ? "custom-auto" : "manual";
             var gameData = Json.Child(packet, "gameData");
-            var session = new RecordingSession { path = path };
-            session.Header = Json.Map("id", Guid.NewGuid().ToString(), "startedAt", Json.Iso(now), "startGameTime", GameTime(packet), "gameMode", Json.Text(gameData, "gameMode"), "mapName", Json.Text(gameData, "mapName"), "capture", capture, "players", Players(packet));
-            session.players = Key(Players(packet));
+            var players = Players(packet);
+            var session = new RecordingSession { path = path, players = Key(players) };
+            session.Header = Json.Map("id", Guid.NewGuid().ToString(), "startedAt", Json.Iso(now), "startGameTime", GameTime(packet), "gameMode", Json.Text(gameData, "gameMode"), "mapName", Json.Text(gameData, "mapName"), "capture", capture, "players", players);
             session.Open(FileMode.Create);
             session.Write("header", session.Header);
             return session;
