@@ -24,7 +24,7 @@ namespace NorvoLia {
             } catch (WebException error) {
                 using (var response = error.Response as HttpWebResponse) {
                     if (response != null && response.StatusCode == HttpStatusCode.Unauthorized) throw new IOException("로그인이 만료되거나 연결이 해제되었습니다. 다시 로그인해주세요.");
-                    if (response != null) throw new IOException("사이트가 기록을 받지 않았습니다: " + Path.GetFileName(file));
+                    if (response != null) throw new InvalidDataException("사이트가 기록을 받지 않았습니다: " + Path.GetFileName(file));
                 }
                 throw new IOException("인터넷에 연결하지 못했습니다. 다음에 다시 업로드합니다.");
             }

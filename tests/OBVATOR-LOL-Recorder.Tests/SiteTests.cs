@@ -45,6 +45,10 @@ namespace NorvoLia {
             Assert.Equal(Json.Text(session.Header, "id"), Json.Text(answer, "id"));
             Assert.Equal(connection.OwnerId, Json.Text(answer, "ownerId"));
             Assert.Equal(packets.Count, (int)Json.Number(answer, "frames", 0));
+            // 사이트가 거절한 파일은 파일 하나의 문제로 알려서 업로드 반복이 다음 파일로 넘어가게 합니다.
+            string corrupt = Path.Combine(directory, "corrupt.wcr.json.gz");
+            File.WriteAllText(corrupt, "not a recording");
+            Assert.Throws<InvalidDataException>(() => Upload.Send(corrupt, connection.Code, SiteFixture.Api));
             await BrowserLogin.Logout(connection.Code, SiteFixture.Api);
             Assert.Throws<IOException>(() => Upload.Send(file, connection.Code, SiteFixture.Api));
         }

@@ -685,15 +685,19 @@ internal sealed class RecorderWindow : Window {
     string currentOwner = account.OwnerId;
     try {
       Action work = delegate {
+        InvalidDataException rejected = null;
         foreach (string file in Directory.GetFiles(directory, "*.wcr.json.gz").OrderBy(path => path)) {
           if (closing || code != currentCode) break;
           if (!File.Exists(file + ".uploaded") && BelongsToAccount(file, currentOwner)) {
-            string summary = Upload.Send(file, currentCode);
+            string summary;
+            try { summary = Upload.Send(file, currentCode); }
+            catch (InvalidDataException error) { rejected = error; continue; }
             File.WriteAllText(file + ".uploaded", summary, Encoding.UTF8);
             AddLog("업로드 완료: " + Path.GetFileName(file));
             lastUploadError = null;
           }
         }
+        if (rejected != null) throw rejected;
       };
       await Task.Run(work);
     } catch (Exception error) { if (lastUploadError != error.Message) { AddLog(error.Message); lastUploadError = error.Message; } }
