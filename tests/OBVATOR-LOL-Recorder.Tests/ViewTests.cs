@@ -24,7 +24,7 @@ namespace NorvoLia {
                 root = root.Parent;
             }
             Assert.NotNull(root);
-            string source = File.ReadAllText(Path.Combine(root.FullName, "src", "Tools", "NorvoLia", "RecorderWindow.cs"));
+            string source = File.ReadAllText(Path.Combine(root.FullName, "src", "RecorderWindow.cs"));
 
             List<KeyValuePair<string, string>> required = new List<KeyValuePair<string, string>>();
             foreach (Match match in Regex.Matches(source, @"Find<(\w+)>\(""(\w+)""\)")) {
