@@ -16,7 +16,7 @@ namespace NorvoLia {
             var platform = Json.Text(data, "platformId", "");
             var size = Json.Number(data, "size", 0);
             var info = new ReplayLaunchInfo { GameId = gameId, FileName = Json.Text(data, "filename", ""), Version = Json.Text(data, "version", ""), Sha256 = Json.Text(data, "sha256", ""), Url = Json.Text(data, "url", ""), Size = (long)size };
-            if (!Regex.IsMatch(gameId, @"\A[1-9][0-9]{0,19}\z") || GameContext.NormalizePlatform(platform) != platform || platform.Length == 0 || info.FileName != platform + "-" + gameId + ".rofl" || !Regex.IsMatch(info.Version, @"\A[0-9]+\.[0-9]+\.[0-9]+\.[0-9]+\z") || !Regex.IsMatch(info.Sha256, @"\A[a-f0-9]{64}\z") || size != info.Size || info.Size < 300 || info.Size > 50 * 1024 * 1024) throw new InvalidDataException("리플레이 정보를 확인하지 못했습니다. 웹에서 다시 시도해주세요.");
+            if (!Regex.IsMatch(gameId, @"\A[1-9][0-9]{0,19}\z") || GameContext.NormalizePlatform(platform) != platform || platform.Length == 0 || info.FileName != platform + "-" + gameId + ".rofl" || !Regex.IsMatch(info.Version, @"\A[0-9]+\.[0-9]+\.[0-9]+\.[0-9]+\z") || !Regex.IsMatch(info.Sha256, @"\A[a-f0-9]{64}\z") || size != info.Size || info.Size < 300 || info.Size > ReplayLauncher.MaxBytes) throw new InvalidDataException("리플레이 정보를 확인하지 못했습니다. 웹에서 다시 시도해주세요.");
             ReplayLauncher.StorageUri(info.Url);
             return info;
         }
