@@ -19,12 +19,7 @@ namespace NorvoLia {
             }
             Assert.Equal("Grid", view.Root.Name.LocalName);
 
-            DirectoryInfo root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (root != null && !(Directory.Exists(Path.Combine(root.FullName, "src")) && Directory.Exists(Path.Combine(root.FullName, "tests")))) {
-                root = root.Parent;
-            }
-            Assert.NotNull(root);
-            string source = File.ReadAllText(Path.Combine(root.FullName, "src", "RecorderWindow.cs"));
+            string source = File.ReadAllText(Path.Combine(TestFiles.Root, "src", "RecorderWindow.cs"));
 
             List<KeyValuePair<string, string>> required = new List<KeyValuePair<string, string>>();
             foreach (Match match in Regex.Matches(source, @"Find<(\w+)>\(""(\w+)""\)")) {
